@@ -48,7 +48,7 @@ namespace GetShaamToken
                 {
                     ApproveCode = "";
                     message = "";
-                    string[] strings = resp.Message.ToString().Split("errors");
+                    string[] strings = resp.Message.ToString().Split(new[] { "errors" }, System.StringSplitOptions.None);
                     for(int i=1; i<strings.Length; i++)
                     {
                         // The +10 skips past the word message plus the characters that follow it.
