@@ -24,9 +24,8 @@ namespace GetShaamToken
             var request = new RestRequest(TaxGovTestApprovalEndpoing, Method.Post);
 
             request.AddHeader("Content-Type", "application/json");
-            // The client id header is sent as the fixed text "clientId", not the value read from
-            // the registry.
-            request.AddHeader("X-IBM-Client-Id", "clientId");
+            // The client id header carries the value read from the registry.
+            request.AddHeader("X-IBM-Client-Id", glb.TaxGovClientId);
             request.AddHeader($"Authorization", $"Bearer " + glb.Token);
             request.AddHeader("refresh_token", glb.RefToken);
             request.AddHeader("accept", "application/json");

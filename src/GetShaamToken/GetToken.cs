@@ -26,7 +26,7 @@ namespace GetShaamToken
             // Encode credentials, prepare for GetToken operation
             var credentials = TaxGovClientId + ":" + TaxGovClientSecret;
             // These are the Basic auth credentials: base64 of "id:secret". For example, "a:b"
-            // encodes to "YWI6Yg==". Any non-ASCII character becomes '?'.
+            // encodes to "YTpi". Any non-ASCII character becomes '?'.
             byte[] textBytes = Encoding.ASCII.GetBytes(credentials);
             var encodedString = Convert.ToBase64String(textBytes);
 

@@ -9,7 +9,7 @@ namespace GetShaamToken
     {
         public Dictionary<string, object> Invoice = new Dictionary<string, object>();
         /// <summary>
-        /// TaxGovClientId and TaxGovClientSecret are read here but never used in the shown code.
+        /// TaxGovClientSecret is read here but never used in the shown code.
         /// </summary>
         public string ShaamTokenEndpoint, TaxOpenAPIUrl, ShaamRedirectUrl, TaxGovClientId, TaxGovClientSecret, ApproveEndpoint, Inv_json;
         public string RefToken, Token, Expr, RefExpr;
@@ -62,9 +62,7 @@ namespace GetShaamToken
             Invoice.Add("Estimated_Arrival_Time","");
             Invoice.Add("Transition_Location",  1);
             Invoice.Add("Delivery_Address", "");
-            // The key name contains a space. Since the dictionary is serialized as it stands, the
-            // space also appears in the JSON.
-            Invoice.Add("Additional information", 1);
+            Invoice.Add("Additional_Information", 1);
             List<Dictionary<string, object>> Items = new List<Dictionary<string, object>>();
             Dictionary<string, object> item;
             // This loop runs exactly once and adds a single placeholder item with zero amounts.
