@@ -58,9 +58,8 @@ internal class Program
             answer = new { error = "invalid_client" };
             return 401;
         }
-        string refreshToken;
         if (!form.TryGetValue("grant_type", out string grantType) || grantType != "refresh_token"
-            || !form.TryGetValue("refresh_token", out refreshToken) || refreshToken != RefreshToken)
+            || !form.TryGetValue("refresh_token", out string refreshToken) || refreshToken != RefreshToken)
         {
             answer = new { error = "invalid_grant" };
             return 400;
