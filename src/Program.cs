@@ -19,8 +19,9 @@ internal class Program
         string message = "";
 
 
-        // Check if the Token is close to expiration, then there is a need to call GetToken.
-        if ((Convert.ToDateTime(globals.Expr) - DateTime.Now).TotalMinutes < 1)
+        // Check if the Token is close to expiration, or has no expiry after a failed refresh,
+        // then there is a need to call GetToken.
+        if (string.IsNullOrEmpty(globals.Expr) || (Convert.ToDateTime(globals.Expr) - DateTime.Now).TotalMinutes < 1)
         {
             GetToken token = new GetToken();
             // GetTheToken returns a bool value, if the token received from api.gov.il

@@ -51,10 +51,12 @@ namespace GetShaamToken
                     for(int i=1; i<strings.Length; i++)
                     {
                         // The +10 skips past the word message plus the characters that follow it.
-                        // The substring then runs to the next comma and drops one more character,
-                        // the closing quote. If either search fails, this throws.
+                        // The substring then runs to the next comma or closing brace and drops one
+                        // more character, the closing quote. A part with no message adds nothing.
                         int idx1 = strings[i].IndexOf("message")+10;
-                        int idx2 = strings[i].IndexOf(",", idx1);
+                        if (idx1 < 10)
+                            continue;
+                        int idx2 = strings[i].IndexOfAny(new[] { ',', '}' }, idx1);
                         message = message + strings[i].Substring(idx1, idx2-idx1-1);
                     }
                 }

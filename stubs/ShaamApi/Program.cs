@@ -88,12 +88,12 @@ internal class Program
         decimal payment = invoice.GetProperty("Payment_Amount").GetDecimal();
         decimal vat = invoice.GetProperty("VAT_Amount").GetDecimal();
         decimal withVat = invoice.GetProperty("Payment_Amount_Including_VAT").GetDecimal();
-        // Each text has no comma, and "message" comes first, as the client reads them that way.
+        // Each text has no comma, as the client reads a text up to the next comma or closing brace.
         var errors = new List<object>();
         if (payment != beforeDiscount - discount)
-            errors.Add(new { message = "Payment_Amount is not Amount_Before_Discount less Discount", code = "101" });
+            errors.Add(new { code = "101", message = "Payment_Amount is not Amount_Before_Discount less Discount" });
         if (withVat != payment + vat)
-            errors.Add(new { message = "Payment_Amount_Including_VAT is not Payment_Amount plus VAT_Amount", code = "102" });
+            errors.Add(new { code = "102", message = "Payment_Amount_Including_VAT is not Payment_Amount plus VAT_Amount" });
         if (errors.Count > 0)
             answer = new { Status = 200, Message = new { errors }, Confirmation_Number = 0 };
         else

@@ -110,6 +110,15 @@ namespace GetShaamToken.Tests
             Assert.Equal("Comm error : OK", Result("HeshTokenCode"));
             Assert.Equal("", Result("HeshToken"));
             Assert.Equal("Payment_Amount is not Amount_Before_Discount less Discount", Result("Message"));
+
+            // A single error: no comma follows its text.
+            using (var rk = Registry.CurrentUser.OpenSubKey(Keys + "GetShaamToken", true))
+            {
+                rk.SetValue("PayAmount", "900");
+                rk.SetValue("AmountWithVat", "1063");
+            }
+            Assert.Equal(9, Run());
+            Assert.Equal("Payment_Amount_Including_VAT is not Payment_Amount plus VAT_Amount", Result("Message"));
         }
 
         [Fact]
@@ -121,6 +130,14 @@ namespace GetShaamToken.Tests
             Assert.Equal("Can't get token, check auth code", Result("Message"));
             Assert.Equal("", Result("Refresh_token"));
             Assert.Equal("", Result("Access_token"));
+
+            // With a refresh token and the right secret back, the empty expiry saved above does not
+            // stop the next run.
+            Write("GetAuthCode", Sample("getauthcode"));
+            using (var rk = Registry.CurrentUser.OpenSubKey(Keys + "GetShaamToken", true))
+                rk.SetValue("Refresh_token", Sample("getshaamtoken")["Refresh_token"]);
+            Assert.Equal(9, Run());
+            Assert.Equal("Comm error : OK", Result("HeshTokenCode"));
         }
 
         [Fact]
