@@ -9,19 +9,14 @@ namespace GetShaamToken
         public string GetShaamInvoiceId(Globals glb, out string ApproveCode, out string message)
         {
 
-            string Inv_json = glb.Inv_json;
-
-            string TaxOpenAPIUrl = glb.TaxOpenAPIUrl;
-            string TaxGovTestApprovalEndpoing = glb.ApproveEndpoint;
-
             // A MaxTimeout of -1 removes the client timeout, so a service that never answers
             // leaves the process waiting.
-            var options = new RestClientOptions(TaxOpenAPIUrl)
+            var options = new RestClientOptions(glb.TaxOpenAPIUrl)
             {
                 MaxTimeout = -1,
             };
             var client = new RestClient(options);
-            var request = new RestRequest(TaxGovTestApprovalEndpoing, Method.Post);
+            var request = new RestRequest(glb.ApproveEndpoint, Method.Post);
 
             request.AddHeader("Content-Type", "application/json");
             // The client id header carries the value read from the registry.
@@ -29,7 +24,7 @@ namespace GetShaamToken
             request.AddHeader($"Authorization", $"Bearer " + glb.Token);
             request.AddHeader("refresh_token", glb.RefToken);
             request.AddHeader("accept", "application/json");
-            request.AddParameter("application/json", Inv_json, ParameterType.RequestBody);
+            request.AddParameter("application/json", glb.Inv_json, ParameterType.RequestBody);
 
             RestResponse response = client.Execute(request);
             // These defaults stay in place for any status other than 200, so the caller gets an
