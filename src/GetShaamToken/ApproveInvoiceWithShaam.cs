@@ -1,5 +1,5 @@
 using System.Net;
-using System.Text.Json;//System.Text.Json
+using System.Text.Json;
 using RestSharp;
 
 namespace GetShaamToken
@@ -21,7 +21,7 @@ namespace GetShaamToken
             request.AddHeader("Content-Type", "application/json");
             // The client id header carries the value read from the registry.
             request.AddHeader("X-IBM-Client-Id", glb.TaxGovClientId);
-            request.AddHeader($"Authorization", $"Bearer " + glb.Token);
+            request.AddHeader("Authorization", "Bearer " + glb.Token);
             request.AddHeader("refresh_token", glb.RefToken);
             request.AddHeader("accept", "application/json");
             request.AddParameter("application/json", glb.Inv_json, ParameterType.RequestBody);
@@ -60,7 +60,7 @@ namespace GetShaamToken
             }
 
             // Return the HTTP status of the request
-            return $"Comm error : {response.StatusCode.ToString()}";
+            return $"Comm error : {response.StatusCode}";
         }
 
         /// <summary>

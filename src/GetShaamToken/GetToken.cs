@@ -1,7 +1,7 @@
 using System;
 using System.Net;
 using System.Text;
-using System.Text.Json;//System.Text.Json
+using System.Text.Json;
 using Microsoft.Win32;
 using RestSharp;
 
@@ -38,7 +38,7 @@ namespace GetShaamToken
             var client = new RestClient(options);
             var request = new RestRequest(glb.ShaamTokenEndpoint, Method.Post);
             request.AddHeader("Content-Type", "application/x-www-form-urlencoded");
-            request.AddHeader("Authorization", $"Basic " + encodedString);
+            request.AddHeader("Authorization", "Basic " + encodedString);
             request.AddParameter("mode", "cors",true);
             request.AddParameter("cache", "default", true);
             request.AddParameter("grant_type", "refresh_token", true);
